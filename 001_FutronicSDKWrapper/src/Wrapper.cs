@@ -88,7 +88,7 @@ namespace FutronicSDKWrapper
         [DllImport("ftrScanAPI.dll", SetLastError=true)]
         public static extern bool ftrScanGetOptions(
             uint ftrHandle, //[IN]
-            uint lpdwFlags  //[IN,OUT]
+            ref uint lpdwFlags  //[IN,OUT]
             );
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace FutronicSDKWrapper
         [DllImport("ftrScanAPI.dll", SetLastError=true)]
         public static extern bool ftrScanGetDeviceInfo(
             uint ftrHandle,         //[IN]     
-            string pDeviceInfo      //[IN,OUT] 
+            System.Text.StringBuilder pDeviceInfo      //[IN,OUT] 
             );
 
         /// <summary>
