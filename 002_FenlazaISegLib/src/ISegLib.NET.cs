@@ -265,10 +265,7 @@ namespace Fenlaza.ISegLib
             using (MemoryStream stream = new MemoryStream())
             {
                 image.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
-                // GetBuffer returns the stream's whole internal array, which may be longer than
-                // the written bitmap, so the native side gets trailing zero bytes and a length
-                // past the real data.
-                return stream.GetBuffer();
+                return stream.ToArray();
             }
         }
 
