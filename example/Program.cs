@@ -71,7 +71,9 @@ namespace Example
 
         private static int Fail(string call)
         {
-            Console.Error.WriteLine("{0} failed: error {1}", call, Marshal.GetLastWin32Error());
+            // Read before Console, whose first use makes interop calls of its own.
+            int error = Marshal.GetLastWin32Error();
+            Console.Error.WriteLine("{0} failed: error {1}", call, error);
             return 1;
         }
     }
