@@ -117,7 +117,8 @@ static int bmp_length(int width, int height, int bits)
     return 54 + (bits == 8 ? 1024 : 0) + bmp_stride(width, bits) * height;
 }
 
-/* Writes the headers of a bottom-up BMP of 8 (with a gray palette) or 24 bits a pixel. */
+/* Writes the headers of a bottom-up BMP of 8 (with a gray palette) or 24 bits a pixel and clears
+   its pixels; returns where they start. */
 static unsigned char *write_bmp_header(unsigned char *bmp, int width, int height, int bits)
 {
     int offset = bmp_length(width, height, bits) - bmp_stride(width, bits) * height, i;
@@ -143,6 +144,7 @@ static unsigned char *write_bmp_header(unsigned char *bmp, int width, int height
             bmp[54 + 4 * i + 3] = 0;
         }
     }
+    memset(bmp + offset, 0, bmp_stride(width, bits) * height);
     return bmp + offset;
 }
 
@@ -249,9 +251,7 @@ int ISegLib_ConvertRawToImage(const unsigned char *rawImage, int width, int heig
     pixels = write_bmp_header(outImage, width, height, 8);
     for (y = 0; y < height; y++)
     {
-        unsigned char *row = pixels + bmp_stride(width, 8) * (height - 1 - y);
-        memcpy(row, rawImage + y * width, width);
-        memset(row + width, 0, bmp_stride(width, 8) - width);
+        memcpy(pixels + bmp_stride(width, 8) * (height - 1 - y), rawImage + y * width, width);
     }
     *length = bmp_length(width, height, 8);
     return NOERROR;
@@ -446,7 +446,6 @@ int ISegLib_GetImageQualityInfo(int width, int height, int imageResolution, cons
     if (colorQualityBmpImage != NULL)
     {
         pixels = write_bmp_header(colorQualityBmpImage, width, height, 24);
-        memset(pixels, 0, bmp_length(width, height, 24) - 54);
         for (y = 0; y < height; y++)
         {
             for (x = 0; x < width; x++)
@@ -589,7 +588,6 @@ int ISegLib_SegmentFingerprints(int width, int height, int imageResolution, cons
     }
 
     pixels = write_bmp_header(boxedBmpImage, width, height, 24);
-    memset(pixels, 0, bmp_length(width, height, 24) - 54);
     for (y = 0; y < height; y++)
     {
         for (x = 0; x < width; x++)
