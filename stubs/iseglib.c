@@ -282,20 +282,20 @@ static int check_image(int width, int height, int anyNull)
     return NOERROR;
 }
 
-static int columns_of(int width)
+static int blocks_along(int pixels)
 {
-    return (width + BLOCK - 1) / BLOCK;
+    return (pixels + BLOCK - 1) / BLOCK;
 }
 
 static int block_of(int width, int x, int y)
 {
-    return y / BLOCK * columns_of(width) + x / BLOCK;
+    return y / BLOCK * blocks_along(width) + x / BLOCK;
 }
 
 /* Reads the standard deviation, sum and pixel count of every block; the caller frees the array. */
 static Block *read_blocks(const unsigned char *raw, int width, int height)
 {
-    int count = columns_of(width) * columns_of(height), x, y, i;
+    int count = blocks_along(width) * blocks_along(height), x, y, i;
     Block *blocks = calloc(count, sizeof(Block));
     if (blocks == NULL)
     {
@@ -322,7 +322,7 @@ static Block *read_blocks(const unsigned char *raw, int width, int height)
 /* Quality 0..100 from the mean deviation of the foreground blocks, and the mean gray of their pixels. */
 static int read_foreground(const unsigned char *raw, int width, int height, int *quality, double *meanGray)
 {
-    int count = columns_of(width) * columns_of(height), foreground = 0, pixels = 0, i;
+    int count = blocks_along(width) * blocks_along(height), foreground = 0, pixels = 0, i;
     double deviation = 0, gray = 0;
     Block *blocks = read_blocks(raw, width, height);
     if (blocks == NULL)
@@ -422,7 +422,7 @@ static void set_pixel(unsigned char *pixels, int width, int height, int x, int y
 int ISegLib_GetImageQualityInfo(int width, int height, int imageResolution, const unsigned char *rawImage,
                                 unsigned char *colorQualityBmpImage, int *length, int *activePixelsCount)
 {
-    int count = columns_of(width) * columns_of(height), i, x, y;
+    int count = blocks_along(width) * blocks_along(height), i, x, y;
     unsigned char *pixels;
     Block *blocks;
     int error = check_image(width, height, rawImage == NULL || length == NULL || activePixelsCount == NULL);
@@ -506,7 +506,7 @@ static int grow_finger(const Block *blocks, int columns, int rows, double thresh
 /* Finds the fingers, left to right: up to MAX_FINGERS boxes, and the count of all of them, or -1. */
 static int find_fingers(const unsigned char *raw, int width, int height, double threshold, Box *boxes)
 {
-    int columns = columns_of(width), rows = columns_of(height), found = 0, i, j;
+    int columns = blocks_along(width), rows = blocks_along(height), found = 0, i, j;
     Block *blocks = read_blocks(raw, width, height);
     char *seen = calloc(columns * rows, 1);
     int *stack = malloc(columns * rows * sizeof(int));
