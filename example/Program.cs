@@ -41,7 +41,7 @@ namespace Example
             }
             finally
             {
-                Wrapper.ftrScanCloseDevice((uint)device.ToInt64());
+                Wrapper.ftrScanCloseDevice(device);
             }
 
             try

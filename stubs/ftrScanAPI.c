@@ -12,13 +12,14 @@
 #include <string.h>
 
 #define DEVICE_INTERFACE 0
-#define DEVICE_HANDLE 1
 #define IMAGE_WIDTH 320
 #define IMAGE_HEIGHT 480
 #define EXT_MEMORY_SIZE 256
 
 static int base_interface = 0;
 static int device_open = 0;
+/* The open device's handle is the address of its state: pointer-sized, as a real handle is. */
+#define DEVICE_HANDLE ((void *)&device_open)
 static unsigned int device_flags = 0;
 static unsigned char ext_memory[EXT_MEMORY_SIZE];
 static unsigned char green_diode = 0, red_diode = 0;
@@ -30,7 +31,7 @@ static int fail(int error)
 }
 
 /* True for the handle of the open device, else false with errno EINVAL. */
-static int check_handle(unsigned long handle)
+static int check_handle(void *handle)
 {
     if (!device_open || handle != DEVICE_HANDLE)
     {
@@ -39,16 +40,18 @@ static int check_handle(unsigned long handle)
     return 1;
 }
 
-/* Opens the device on nInterface and returns its handle, or 0. */
-static unsigned long open_on(int nInterface)
+/* Opens the device on nInterface and returns its handle, or NULL. */
+static void *open_on(int nInterface)
 {
     if (nInterface != DEVICE_INTERFACE)
     {
-        return fail(ENODEV);
+        fail(ENODEV);
+        return NULL;
     }
     if (device_open)
     {
-        return fail(EBUSY);
+        fail(EBUSY);
+        return NULL;
     }
     device_open = 1;
     return DEVICE_HANDLE;
@@ -78,12 +81,12 @@ static void draw_finger(unsigned char *pBuffer, int dose)
     }
 }
 
-unsigned int ftrScanOpenDevice(void)
+void *ftrScanOpenDevice(void)
 {
-    return (unsigned int)open_on(base_interface);
+    return open_on(base_interface);
 }
 
-void ftrScanCloseDevice(unsigned int ftrHandle)
+void ftrScanCloseDevice(void *ftrHandle)
 {
     if (check_handle(ftrHandle))
     {
@@ -119,10 +122,10 @@ int ftrGetBaseInterfaceNumber(void)
 
 void *ftrScanOpenDeviceOnInterface(int nInterface)
 {
-    return (void *)open_on(nInterface);
+    return open_on(nInterface);
 }
 
-int ftrScanSetOptions(unsigned int ftrHandle, unsigned int dwMask, unsigned int dwFlags)
+int ftrScanSetOptions(void *ftrHandle, unsigned int dwMask, unsigned int dwFlags)
 {
     if (!check_handle(ftrHandle))
     {
@@ -132,7 +135,7 @@ int ftrScanSetOptions(unsigned int ftrHandle, unsigned int dwMask, unsigned int 
     return 1;
 }
 
-int ftrScanGetOptions(unsigned int ftrHandle, unsigned int *lpdwFlags)
+int ftrScanGetOptions(void *ftrHandle, unsigned int *lpdwFlags)
 {
     if (!check_handle(ftrHandle) || lpdwFlags == NULL)
     {
@@ -142,7 +145,7 @@ int ftrScanGetOptions(unsigned int ftrHandle, unsigned int *lpdwFlags)
     return 1;
 }
 
-int ftrScanGetDeviceInfo(unsigned int ftrHandle, char *pDeviceInfo)
+int ftrScanGetDeviceInfo(void *ftrHandle, char *pDeviceInfo)
 {
     if (!check_handle(ftrHandle) || pDeviceInfo == NULL)
     {
@@ -154,7 +157,7 @@ int ftrScanGetDeviceInfo(unsigned int ftrHandle, char *pDeviceInfo)
 
 int ftrScanGetImageSize(void *ftrHandle, int *pImageSize)
 {
-    if (!check_handle((unsigned long)ftrHandle) || pImageSize == NULL)
+    if (!check_handle(ftrHandle) || pImageSize == NULL)
     {
         return fail(EINVAL);
     }
@@ -166,7 +169,7 @@ int ftrScanGetImageSize(void *ftrHandle, int *pImageSize)
 
 int ftrScanGetImage(void *ftrHandle, int nDose, unsigned char *pBuffer)
 {
-    if (!check_handle((unsigned long)ftrHandle) || nDose < 1 || nDose > 4 || pBuffer == NULL)
+    if (!check_handle(ftrHandle) || nDose < 1 || nDose > 4 || pBuffer == NULL)
     {
         return fail(EINVAL);
     }
@@ -174,7 +177,7 @@ int ftrScanGetImage(void *ftrHandle, int nDose, unsigned char *pBuffer)
     return 1;
 }
 
-int ftrScanGetDarkImage(unsigned int ftrHandle, unsigned char *pBuffer)
+int ftrScanGetDarkImage(void *ftrHandle, unsigned char *pBuffer)
 {
     if (!check_handle(ftrHandle) || pBuffer == NULL)
     {
@@ -186,7 +189,7 @@ int ftrScanGetDarkImage(unsigned int ftrHandle, unsigned char *pBuffer)
 
 int ftrScanIsFingerPresent(void *ftrHandle, unsigned int pFrameParameters)
 {
-    return check_handle((unsigned long)ftrHandle);
+    return check_handle(ftrHandle);
 }
 
 int ftrScanGetFrame(void *ftrHandle, unsigned char *pBuffer, const char *pFrameParameters)
@@ -196,7 +199,7 @@ int ftrScanGetFrame(void *ftrHandle, unsigned char *pBuffer, const char *pFrameP
 
 int ftrScanSaveExtMemory(void *ftrHandle, unsigned char *pBuffer, int nOffset, int nCount)
 {
-    if (!check_handle((unsigned long)ftrHandle) || pBuffer == NULL || nOffset < 0 || nCount < 0 || nCount > EXT_MEMORY_SIZE - nOffset)
+    if (!check_handle(ftrHandle) || pBuffer == NULL || nOffset < 0 || nCount < 0 || nCount > EXT_MEMORY_SIZE - nOffset)
     {
         return fail(EINVAL);
     }
@@ -206,7 +209,7 @@ int ftrScanSaveExtMemory(void *ftrHandle, unsigned char *pBuffer, int nOffset, i
 
 int ftrScanSetDiodesStatus(void *ftrHandle, unsigned char greenDiodeStatus, unsigned char redDiodeStatus)
 {
-    if (!check_handle((unsigned long)ftrHandle))
+    if (!check_handle(ftrHandle))
     {
         return 0;
     }

@@ -17,19 +17,18 @@ namespace Tests
 
         private readonly IntPtr handle = Wrapper.ftrScanOpenDeviceOnInterface(0);
 
-        private uint Handle => (uint)handle.ToInt64();
-
         public void Dispose()
         {
-            Wrapper.ftrScanCloseDevice(Handle);
+            Wrapper.ftrScanCloseDevice(handle);
         }
 
         [Fact]
         public void OpenDevice_OnBaseInterface_ClosesAndOpensAgain()
         {
-            Wrapper.ftrScanCloseDevice(Handle);
-            uint first = Wrapper.ftrScanOpenDevice();
-            Assert.NotEqual(0u, first);
+            Wrapper.ftrScanCloseDevice(handle);
+            IntPtr first = Wrapper.ftrScanOpenDevice();
+            Assert.NotEqual(IntPtr.Zero, first);
+            Assert.True(Wrapper.ftrScanIsFingerPresent(first, 0));
             Wrapper.ftrScanCloseDevice(first);
             Assert.Equal(first, Wrapper.ftrScanOpenDevice());
         }
@@ -40,7 +39,7 @@ namespace Tests
             uint[] list = new uint[32];
             Assert.True(Wrapper.ftrScanGetInterfaces(list));
             Assert.Equal(0u, list[0]);
-            Wrapper.ftrScanCloseDevice(Handle);
+            Wrapper.ftrScanCloseDevice(handle);
             Assert.True(Wrapper.ftrScanGetInterfaces(list));
             Assert.NotEqual(0u, list[0]);
 
@@ -48,7 +47,7 @@ namespace Tests
             try
             {
                 Assert.Equal(5, Wrapper.ftrGetBaseInterfaceNumber());
-                Assert.Equal(0u, Wrapper.ftrScanOpenDevice());
+                Assert.Equal(IntPtr.Zero, Wrapper.ftrScanOpenDevice());
                 Assert.Equal(ENODEV, Marshal.GetLastWin32Error());
                 Assert.False(Wrapper.ftrSetBaseInterface(128));
                 Assert.Equal(EINVAL, Marshal.GetLastWin32Error());
@@ -73,10 +72,10 @@ namespace Tests
         [Fact]
         public void Options_AreSetUnderMask_AndReadBack()
         {
-            Assert.True(Wrapper.ftrScanSetOptions(Handle, 0xFFFFFFFF, 0x0F));
-            Assert.True(Wrapper.ftrScanSetOptions(Handle, 0x03, 0xF1));
+            Assert.True(Wrapper.ftrScanSetOptions(handle, 0xFFFFFFFF, 0x0F));
+            Assert.True(Wrapper.ftrScanSetOptions(handle, 0x03, 0xF1));
             uint flags = 0;
-            Assert.True(Wrapper.ftrScanGetOptions(Handle, ref flags));
+            Assert.True(Wrapper.ftrScanGetOptions(handle, ref flags));
             Assert.Equal(0x0Du, flags);
         }
 
@@ -84,7 +83,7 @@ namespace Tests
         public void DeviceInfo_NamesInterfaceAndSize()
         {
             StringBuilder info = new StringBuilder(64);
-            Assert.True(Wrapper.ftrScanGetDeviceInfo(Handle, info));
+            Assert.True(Wrapper.ftrScanGetDeviceInfo(handle, info));
             Assert.Contains("interface 0, 320x480", info.ToString());
         }
 
@@ -106,7 +105,7 @@ namespace Tests
             Assert.True(Contrast(high) > Contrast(low) && Contrast(low) > 40);
             Assert.True(Wrapper.ftrScanGetFrame(handle, frame, null));
             Assert.True(Contrast(frame) > 40);
-            Assert.True(Wrapper.ftrScanGetDarkImage(Handle, dark));
+            Assert.True(Wrapper.ftrScanGetDarkImage(handle, dark));
             Assert.True(Array.TrueForAll(dark, b => b < 16));
 
             Assert.False(Wrapper.ftrScanGetImage(handle, 5, low));
@@ -154,10 +153,10 @@ namespace Tests
         [Fact]
         public void ClosedHandle_FailsWithEinval()
         {
-            Wrapper.ftrScanCloseDevice(Handle);
+            Wrapper.ftrScanCloseDevice(handle);
             Assert.False(Wrapper.ftrScanIsFingerPresent(handle, 0));
             Assert.Equal(EINVAL, Marshal.GetLastWin32Error());
-            Assert.False(Wrapper.ftrScanSetOptions(Handle, 1, 1));
+            Assert.False(Wrapper.ftrScanSetOptions(handle, 1, 1));
             Assert.Equal(EINVAL, Marshal.GetLastWin32Error());
         }
     }

@@ -11,10 +11,9 @@ namespace FutronicSDKWrapper
     /// the DLL search path at first call, or a DllNotFoundException is thrown then, not at load.
     /// SetLastError is set on every import, so after a false or zero return
     /// Marshal.GetLastWin32Error must be read right away, before any other interop call overwrites
-    /// it. The bool returns marshal as a 4-byte Win32 BOOL. Handle-taking methods use two types:
-    /// those declared with IntPtr match the handle from ftrScanOpenDeviceOnInterface, those with
-    /// uint match ftrScanOpenDevice, so a handle should be passed to the methods that use its own
-    /// type. Byte buffers carry no length argument, so the caller must size them before the call,
+    /// it. The bool returns marshal as a 4-byte Win32 BOOL. A device handle is pointer-sized, so
+    /// it is an IntPtr from both open methods and in every method that takes it. Byte buffers
+    /// carry no length argument, so the caller must size them before the call,
     /// for instance from the image size, because the native side writes without knowing the array's
     /// length.
     /// </summary>
@@ -25,14 +24,14 @@ namespace FutronicSDKWrapper
         /// </summary>
         /// <returns>Non-zero on success</returns>
         [DllImport("ftrScanAPI.dll", SetLastError=true)]
-        public static extern uint ftrScanOpenDevice();
+        public static extern IntPtr ftrScanOpenDevice();
 
         /// <summary>
         /// Closes the handle, which was returned by ftScanOpen.
         /// </summary>
         /// <param name="ftrHandle">A handle of the device which was previously opened by ftrScanOpenDevice().</param>
         [DllImport("ftrScanAPI.dll", SetLastError=true)]
-        public static extern void ftrScanCloseDevice(uint ftrHandle);
+        public static extern void ftrScanCloseDevice(IntPtr ftrHandle);
 
         /// <summary>
         /// Enumeration of all available USB interfaces. 
@@ -77,7 +76,7 @@ namespace FutronicSDKWrapper
         /// </summary>
         [DllImport("ftrScanAPI.dll", SetLastError=true)]
         public static extern bool ftrScanSetOptions(
-            uint ftrHandle, //[IN]
+            IntPtr ftrHandle, //[IN]
             uint dwMask,    //[IN]
             uint dwFlags    //[IN]
             );
@@ -87,7 +86,7 @@ namespace FutronicSDKWrapper
         /// </summary>
         [DllImport("ftrScanAPI.dll", SetLastError=true)]
         public static extern bool ftrScanGetOptions(
-            uint ftrHandle, //[IN]
+            IntPtr ftrHandle, //[IN]
             ref uint lpdwFlags  //[IN,OUT]
             );
 
@@ -96,7 +95,7 @@ namespace FutronicSDKWrapper
         /// </summary>
         [DllImport("ftrScanAPI.dll", SetLastError=true)]
         public static extern bool ftrScanGetDeviceInfo(
-            uint ftrHandle,         //[IN]     
+            IntPtr ftrHandle,         //[IN]     
             System.Text.StringBuilder pDeviceInfo      //[IN,OUT] 
             );
 
@@ -127,7 +126,7 @@ namespace FutronicSDKWrapper
         /// </summary>
         [DllImport("ftrScanAPI.dll", SetLastError=true)]
         public static extern bool ftrScanGetDarkImage(
-            uint ftrHandle, //[IN] 
+            IntPtr ftrHandle, //[IN] 
             byte[] pBuffer  //[IN,OUT] 
             );
 
